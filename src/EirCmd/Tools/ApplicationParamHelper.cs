@@ -89,12 +89,12 @@ namespace EirCmd.Tools
 
                 try
                 {
-                    // Each argument is split on '='. Anything not exactly two parts is dropped,
-                    // including "start" itself and values that contain '='. Keys are lowercased,
+                    // Each argument is split at its first '=', so a value may hold '='. An argument
+                    // without '=' is dropped, including "start" itself. Keys are lowercased,
                     // so "ResultFilePath=a" and "resultfilepath=b" collide, and ToDictionary
                     // throws ArgumentException. Example: "resultFilePath=D:\out.zip" maps to
                     // resultfilepath -> D:\out.zip.
-                    var parameters = param.Select(x => x.Split(ParamStringSeparator)).Where(x => x.Count() == 2).ToDictionary(x => x[0].ToLowerInvariant(), x => x[1]);
+                    var parameters = param.Select(x => x.Split(ParamStringSeparator, 2)).Where(x => x.Count() == 2).ToDictionary(x => x[0].ToLowerInvariant(), x => x[1]);
 
                     CommandType = ECommandType.StartCommand;
 

@@ -247,7 +247,7 @@ namespace EirCmd.TraceManager
             catch (Exception exc)
             {
                 CleanTraceSession();
-                _log.Add("TraceManagerController!StartTrace() : error", exc);
+                _log.Add("SilenceTraceManagerController!StopTrace() : error", exc);
                 ShowMessage("userMsgStopError", Log.Level.Error);
             }
         }

@@ -305,8 +305,8 @@ namespace EirLibrary.Trace
 		{
 			//If the file doesn't terminate with '.zip' add this extension to the path
 			string ext = Path.GetExtension(zipFilePath);
-			// The comparison is case-sensitive, so "out.ZIP" becomes "out.ZIP.zip".
-			if (string.IsNullOrEmpty(ext) || ext != ".zip")
+			// The comparison ignores case, so "out.ZIP" is kept as it is.
+			if (string.IsNullOrEmpty(ext) || !string.Equals(ext, ".zip", StringComparison.OrdinalIgnoreCase))
 			{
 				zipFilePath += ".zip";
 			}

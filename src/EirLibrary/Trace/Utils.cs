@@ -108,7 +108,7 @@ namespace EirLibrary.Trace
             }
             catch (Exception ex)
             {
-                Tools.Log.Instance.Add("Utils!ExecIpConfig() error", ex);
+                Tools.Log.Instance.Add("Utils!ExecMSinfo32() error", ex);
             }
             return -1;
         }
