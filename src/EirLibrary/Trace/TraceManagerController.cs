@@ -124,7 +124,7 @@ namespace EirLibrary.Trace
         /// </summary>
         protected void CleanTraceSession()
         {
-            // Failures here are already logged by the calls themselves, and must not hide the
+            // A failure here is let go (the Utils calls log their own), so that it doesn't hide the
             // error that led here.
             if (_propertiesController.IsNetshTraceRunning)
             {
