@@ -23,10 +23,20 @@ namespace EirLibrary.Trace
         /// </summary>
         protected bool SrServiceFeaturesChecked
         {
+            get { return SrServiceFeatures != TraceFeatures.None; }
+        }
+
+        private TraceFeatures SrServiceFeatures
+        {
             get
             {
                 var product = _mainModel.ProductProp;
-                return product.TraceNetwork.IsEnabled || product.TraceSystem.IsEnabled || product.TraceEncryption.IsEnabled || product.TraceDevice.IsEnabled;
+                var features = TraceFeatures.None;
+                if (product.TraceNetwork.IsEnabled) features |= TraceFeatures.Network;
+                if (product.TraceSystem.IsEnabled) features |= TraceFeatures.System;
+                if (product.TraceEncryption.IsEnabled) features |= TraceFeatures.Encryption;
+                if (product.TraceDevice.IsEnabled) features |= TraceFeatures.Device;
+                return features;
             }
         }
 
@@ -51,14 +61,7 @@ namespace EirLibrary.Trace
 
         protected void StartSrServiceTrace()
         {
-            var product = _mainModel.ProductProp;
-            var features = TraceFeatures.None;
-            if (product.TraceNetwork.IsEnabled) features |= TraceFeatures.Network;
-            if (product.TraceSystem.IsEnabled) features |= TraceFeatures.System;
-            if (product.TraceEncryption.IsEnabled) features |= TraceFeatures.Encryption;
-            if (product.TraceDevice.IsEnabled) features |= TraceFeatures.Device;
-
-            if (!TraceServiceControl.StartTrace(features))
+            if (!TraceServiceControl.StartTrace(SrServiceFeatures))
             {
                 throw new TraceManagerException("Couldn't start the product trace !");
             }
