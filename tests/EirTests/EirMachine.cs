@@ -23,6 +23,8 @@ namespace EirTests
         public static readonly string RepoRoot = FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
         public static readonly string ExePath = Path.Combine(RepoRoot, "src", "EirCmd", "bin", "Debug", "net48", "EirCmd.exe");
         public static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Eir");
+        public static readonly string FlagFile = Path.Combine(DataDir, "TraceRunningFlag.txt");
+        public static readonly string SrTraceStateFile = Path.Combine(Path.GetDirectoryName(ExePath), "SrTraceSvcControl.state");
 
         public readonly string Home = Path.Combine(Path.GetTempPath(), "eir-test-" + Guid.NewGuid().ToString("N"));
 

@@ -32,9 +32,9 @@ namespace EirTests
         {
             _machine.Run("start resultFilePath=" + Result);
 
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(ExePath), "SrTraceSvcControl.state")));
+            Assert.True(File.Exists(SrTraceStateFile));
             Assert.Equal("1", _machine.Registry(EirKey)["Running"]);
-            Assert.True(File.Exists(Path.Combine(DataDir, "TraceRunningFlag.txt")));
+            Assert.True(File.Exists(FlagFile));
             Assert.True(File.Exists(Path.Combine(DataDir, "EirCurrentSessionConf.econf")));
             Assert.Contains(Msg("sessionStateRunning"), _machine.Run("status"));
         }
@@ -143,7 +143,7 @@ namespace EirTests
             File.WriteAllText(settings, "<MainModel>");
 
             Assert.Contains(Msg("msgBoxPropLoadFail"), _machine.Run("start resultFilePath=" + Result + " configFilePath=" + settings));
-            Assert.False(File.Exists(Path.Combine(DataDir, "TraceRunningFlag.txt")));
+            Assert.False(File.Exists(FlagFile));
             Assert.False(File.Exists(Result + ".zip"));
         }
     }

@@ -115,11 +115,11 @@ namespace EirTests
         public void AFailedStopLeavesTheMachineIdle()
         {
             _machine.Run("start resultFilePath=" + _machine.HomeFile("result"));
-            File.Delete(Path.Combine(Path.GetDirectoryName(ExePath), "SrTraceSvcControl.state"));
+            File.Delete(SrTraceStateFile);
 
             Assert.Contains(Msg("userMsgStopError"), _machine.Run("stop"));
             Assert.Equal("0", _machine.Registry(EirKey)["Running"]);
-            Assert.False(File.Exists(Path.Combine(DataDir, "TraceRunningFlag.txt")));
+            Assert.False(File.Exists(FlagFile));
             Assert.False(File.Exists(Path.Combine(DataDir, "EirCurrentSessionConf.econf")));
         }
 
