@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using EirCmd.Tools;
 using EirLibrary.Model;
+using EirLibrary.Tools;
 using EirLibrary.Trace;
 using Xunit;
 using static EirTests.EirMachine;
@@ -131,6 +132,12 @@ namespace EirTests
             _machine.Run("stop");
 
             Assert.DoesNotContain("Windows/network.etl", ZipEntries(_machine.HomeFile("result.zip")));
+        }
+
+        [Fact]
+        public void AnAssemblyNamedWithoutACultureIsLeftToTheNormalLoad()
+        {
+            Assert.Null(AssemblyTools.OnResolveAssembly(null, new ResolveEventArgs("Missing")));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace EirLibrary.Tools
             var assemblyName = new AssemblyName(args.Name);
 
             var path = assemblyName.Name + ".dll";
-            if (assemblyName.CultureInfo.Equals(CultureInfo.InvariantCulture) == false)
+            if (assemblyName.CultureInfo?.Equals(CultureInfo.InvariantCulture) == false)
             {
                 path = string.Format(CultureInfo.InvariantCulture, @"{0}\{1}", assemblyName.CultureInfo, path);
             }

@@ -54,11 +54,11 @@ namespace EirLibrary.Tools
                 {
                     sw.WriteLine("{0:yyyy-MM-dd HH:mm:ss} [{1}] [{2}] : {3}", DateTime.Now, WindowsIdentity.GetCurrent().Name, Level.Error, message);
                     Exception curExc = exc;
-                    // Writes one line per exception in the InnerException chain, outermost first;
-                    // exc must not be null.
+                    // Writes each exception in the InnerException chain, outermost first, without
+                    // its inner ones; exc must not be null.
                     do
                     {
-                        sw.WriteLine("{0:yyyy-MM-dd HH:mm:ss} [{1}] [{2}] : {3}", DateTime.Now, WindowsIdentity.GetCurrent().Name, Level.Error, curExc);
+                        sw.WriteLine("{0:yyyy-MM-dd HH:mm:ss} [{1}] [{2}] : {3}", DateTime.Now, WindowsIdentity.GetCurrent().Name, Level.Error, curExc.GetType() + ": " + curExc.Message + Environment.NewLine + curExc.StackTrace);
                         curExc = curExc.InnerException;
                     } while (curExc != null);
                 }
