@@ -273,9 +273,9 @@ namespace EirLibrary.Trace
 				}
 
 				XmlSerializer serializer = new XmlSerializer(typeof(MainModel));
-				using (StreamWriter streamReader = new StreamWriter(filePath))
+				using (StreamWriter streamWriter = new StreamWriter(filePath))
 				{
-					serializer.Serialize(streamReader, this._mainModel);
+					serializer.Serialize(streamWriter, this._mainModel);
 				}
 
 				Log.Instance.Add("Properties saved.", Log.Level.Info);
