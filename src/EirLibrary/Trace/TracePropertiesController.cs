@@ -311,7 +311,6 @@ namespace EirLibrary.Trace
 		/// <summary>
 		/// Used only as a selector in the switch statements below; values are never combined.
 		/// </summary>
-		[Flags]
 		private enum SessionProp
 		{
 			Running = 0,
