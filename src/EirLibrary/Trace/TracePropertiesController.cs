@@ -563,10 +563,10 @@ namespace EirLibrary.Trace
 						return;
 					}
 
-					eirKey.SetValue(EirPropRegistryRunningName, 0);
-					eirKey.SetValue(EirPropRegistryMustStartAtBootName, 0);
-					eirKey.SetValue(EirPropRegistryDidStartAtBootName, 0);
-					eirKey.SetValue(EirPropRegistryMustStartAtProcessLaunch, 0);
+					eirKey.SetValue(EirPropRegistryRunningName, DefaultRegistryValue);
+					eirKey.SetValue(EirPropRegistryMustStartAtBootName, DefaultRegistryValue);
+					eirKey.SetValue(EirPropRegistryDidStartAtBootName, DefaultRegistryValue);
+					eirKey.SetValue(EirPropRegistryMustStartAtProcessLaunch, DefaultRegistryValue);
 					eirKey.SetValue(EirPropRegistryPrivilegeElevation, DefaultRegistryValue);
 				}
 			}
