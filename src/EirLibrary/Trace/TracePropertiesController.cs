@@ -230,7 +230,7 @@ namespace EirLibrary.Trace
 			}
 			catch (Exception ex)
 			{
-				Log.Instance.Add(string.Format("Error while loading properties."), ex);
+				Log.Instance.Add("Error while loading properties.", ex);
 				return false;
 			}
 
@@ -283,7 +283,7 @@ namespace EirLibrary.Trace
 			}
 			catch (Exception ex)
 			{
-				Log.Instance.Add(string.Format("Error while saving properties"), ex);
+				Log.Instance.Add("Error while saving properties", ex);
 				return false;
 			}
 		}

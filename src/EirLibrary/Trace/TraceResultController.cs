@@ -191,8 +191,8 @@ namespace EirLibrary.Trace
 
 
 			//Move the cab file		
-			string networkCab = null; ;
-			string networkCabDestPath = null; ;
+			string networkCab = null;
+			string networkCabDestPath = null;
 			try
 			{
 				networkCab = Path.Combine(Path.GetTempPath(), CabFileOutputFileName);
@@ -233,7 +233,7 @@ namespace EirLibrary.Trace
 			}
 			else
 			{
-				_log.Add(String.Format("Couldn't execute Ipconfig"), Log.Level.Error);
+				_log.Add("Couldn't execute Ipconfig", Log.Level.Error);
 			}
 		}
 
@@ -249,7 +249,7 @@ namespace EirLibrary.Trace
 			}
 			else
 			{
-				_log.Add(String.Format("Couldn't execute Route print"), Log.Level.Error);
+				_log.Add("Couldn't execute Route print", Log.Level.Error);
 			}
 		}
 
@@ -264,7 +264,7 @@ namespace EirLibrary.Trace
 			}
 			else
 			{
-				_log.Add(String.Format("Couldn't execute Msinfo32"), Log.Level.Error);
+				_log.Add("Couldn't execute Msinfo32", Log.Level.Error);
 			}
 		}
 
