@@ -75,7 +75,7 @@ namespace EirLibrary.Trace
 		{
 			try
 			{
-				//3. Call functions depending on active network propreties
+				//Call functions depending on active network propreties
 				if (_mainModel.NetworkProp.IpConfig.IsEnabled)
 				{
 					ExecIpConfig();
@@ -85,7 +85,7 @@ namespace EirLibrary.Trace
 					ExecRoutePrint(); 
 				}
 
-				//4. Call functions deping on active system propreties 
+				//Call functions deping on active system propreties 
 				if (_mainModel.SystemProp.MSinfo32.IsEnabled)
 				{
 					ExecMSinfo32();
