@@ -45,8 +45,8 @@ namespace EirLibrary.Tools
         /// <returns></returns>
         public static TValue? TryGetValue<TKey, TValue>(this Dictionary<TKey, TValue> dic, TKey key) where TValue : struct
         {
-            TValue defaultVal;
-            return dic.TryGetValue(key, out defaultVal) ? defaultVal : (TValue?)null;
+            TValue value;
+            return dic.TryGetValue(key, out value) ? value : (TValue?)null;
         }
     }
 }
