@@ -464,7 +464,7 @@ namespace EirLibrary.Trace
 		/// In silent mode just add it the log
 		/// </summary>
 		/// <param name="messageId">Id of the message in translation file</param>
-		/// <param name="level">Message's level of importance (Debug, Info, Notify, Warning, Error) of the message</param>
+		/// <param name="level">Message's level of importance (Info, Warning, Error)</param>
 		protected virtual void ShowNotification(String messageId, Log.Level level)
 		{
 			_log.Add(String.Format("[SILENCE MODE] {0}", Message.Get(messageId)), level);
